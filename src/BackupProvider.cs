@@ -1154,7 +1154,7 @@ namespace LocalFileBackupPlugin
                 }
 
                 if (settings.Cloud.UseS3Storage &&
-                    settings.Cloud.S3UploadMode == Settings.S3UploadModes.AutomaticOnCreation)
+                    settings.Cloud.S3UploadMode == Settings.S3UtilisationMode.UploadAllBackups)
                 {
                     UploadToS3(manifest.Id);
                 }
@@ -1178,7 +1178,7 @@ namespace LocalFileBackupPlugin
         private IEnumerable<BackupManifest> GetDeleteList()
         {
             var deleteList = new List<BackupManifest>();
-            if (settings.Limits.ReplacePolicy == Settings.BackupReplacePolicy.Nothing)
+            if (settings.Limits.ReplacePolicy == Settings.BackupReplacePolicy.DoNothing)
             {
                 return deleteList;
             }

@@ -23,6 +23,19 @@ namespace LocalFileBackupPlugin
         internal static extern int statx(int dirfd, string path, int flags, uint mask, out Statx data);
     }
 
+    /// <summary>
+    /// The statx(2) result: 256 bytes, of which the file mode and the timestamps are read.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 256)]
+    public struct Statx
+    {
+        [FieldOffset(28)] public ushort Mode;
+        [FieldOffset(64)] public StatxTimeStamp AccessTime;
+        [FieldOffset(80)] public StatxTimeStamp BirthTime;
+        [FieldOffset(96)] public StatxTimeStamp ChangeTime;
+        [FieldOffset(112)] public StatxTimeStamp ModifyTime;
+    }
+
     public struct StatxTimeStamp
     {
         public long Seconds;
