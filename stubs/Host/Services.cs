@@ -90,7 +90,7 @@ namespace Host
 
         public RunningTask CreateTask(string Title, string Description, bool indeterminate = true, bool showProgress = true, bool automatic = false)
         {
-            var task = new RunningTask(Title, Description, indeterminate);
+            var task = new RunningTask(Description, indeterminate);
             lock (tasks) tasks.Add(task);
             return task;
         }

@@ -57,7 +57,6 @@ namespace ModuleShared
     /// </summary>
     public class RunningTask : ActionResult
     {
-        public string Title { get; }
         public string Description { get; set; }
         public bool IsIndeterminate { get; set; }
         public bool CancelPending { get; set; }
@@ -66,9 +65,8 @@ namespace ModuleShared
         public TaskState State { get; private set; } = TaskState.Running;
         public Task Work { get; private set; } = Task.CompletedTask;
 
-        public RunningTask(string Title, string Description, bool IsIndeterminate) : base(true, null)
+        public RunningTask(string Description, bool IsIndeterminate) : base(true, null)
         {
-            this.Title = Title;
             this.Description = Description;
             this.IsIndeterminate = IsIndeterminate;
         }
@@ -103,7 +101,7 @@ namespace ModuleShared
 
         public static new RunningTask FailureReason(RawString Reason)
         {
-            var task = new RunningTask("", Reason?.ToString(), false);
+            var task = new RunningTask(Reason?.ToString(), false);
             task.End(TaskState.Faulted, Reason?.ToString());
             return task;
         }

@@ -36,8 +36,9 @@ namespace ModuleShared
 
     public class AMPSession
     {
-        public static AMPSession Current { get; set; }
-        public string Username { get; set; }
+        /// <summary>The session of the API call being served; none in a host without sign-in.</summary>
+        public static AMPSession Current { get; }
+        public string Username { get; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
