@@ -24,7 +24,7 @@ namespace LocalFileBackupPlugin
     }
 
     /// <summary>
-    /// The statx(2) result: 256 bytes, of which the file mode and the timestamps are read.
+    /// The statx(2) result, 256 bytes in all, with the file mode and the four timestamps at their offsets.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 256)]
     public struct Statx
