@@ -5,6 +5,7 @@ using Ionic.Zip;
 using ModuleShared;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -120,12 +121,19 @@ namespace LocalFileBackupPlugin
             {
                 var content = File.ReadAllText(StoreFile);
 
-                Manifests = JsonConvert.DeserializeObject<Dictionary<Guid, BackupManifest>>(content);
+                try
+                {
+                    Manifests = JsonConvert.DeserializeObject<ConcurrentDictionary<Guid, BackupManifest>>(content);
+                }
+                catch (JsonException)
+                {
+                    Manifests = null;
+                }
             }
 
             if (Manifests == null)
             {
-                Manifests = new Dictionary<Guid, BackupManifest>();
+                Manifests = new ConcurrentDictionary<Guid, BackupManifest>();
             }
 
             // Check storage state
@@ -143,7 +151,17 @@ namespace LocalFileBackupPlugin
                 if (Manifests.Any(m => m.Value.Filename == filename)) continue;
 
                 log.Info($"Found orphaned backup file {filename} in backup store. Adding...");
-                var manifest = GetManifestFromFile(filename);
+                BackupManifest manifest;
+                try
+                {
+                    manifest = GetManifestFromFile(filename);
+                }
+                catch (Exception e) when (e is ZipException || e is JsonException)
+                {
+                    log.WriteException(e);
+                    manifest = null;
+                }
+
                 if (manifest == null)
                 {
                     log.Warning($"{filename} is missing a manifest entry. Skipping...");
@@ -337,7 +355,7 @@ namespace LocalFileBackupPlugin
                     "The bucket name must only contain lower case letters (a-z), numbers (0-9), periods (.) and dashes (-)."));
             }
 
-            var s3 = GetS3Client();
+            using var s3 = GetS3Client();
             try
             {
                 if ((await s3.ListBucketsAsync()).Buckets.Find(b =>
@@ -374,10 +392,17 @@ namespace LocalFileBackupPlugin
                 {
                     BucketName = bucketName
                 };
-                var response = await s3.ListObjectsV2Async(request);
+                var bucketObjects = new List<S3Object>();
+                ListObjectsV2Response response;
+                do
+                {
+                    response = await s3.ListObjectsV2Async(request);
+                    bucketObjects.AddRange(response.S3Objects);
+                    request.ContinuationToken = response.NextContinuationToken;
+                } while (response.IsTruncated);
 
                 var bucketFiles =
-                    response.S3Objects.Where(o => o.Key.EndsWith(".zip")).Select(o => o.Key)
+                    bucketObjects.Where(o => o.Key.EndsWith(".zip")).Select(o => o.Key)
                             .ToList(); // Only match archive files
 
                 var manifestList = Manifests.Values.Where(m => m.StoredRemotely).Select(m => m.Filename).ToList();
@@ -470,7 +495,7 @@ namespace LocalFileBackupPlugin
 
         public void Init()
         {
-            Task.Run(VerifyBucketFiles);
+            Task.Run(VerifyBucketFiles).ContinueWith(t => log.WriteException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public RunningTask UploadToS3(Guid ToArchive, bool RemoveLocalCopy = false)
@@ -631,7 +656,7 @@ namespace LocalFileBackupPlugin
                                return;
                            }
 
-                           var s3           = GetS3Client();
+                           using var s3     = GetS3Client();
                            var destFilePath = Path.Combine(StorePath, toDownload.Filename);
 
                            var request = new TransferUtilityDownloadRequest
@@ -986,7 +1011,7 @@ namespace LocalFileBackupPlugin
             try
             {
                 var source  = new DirectoryInfo(SourcePath);
-                var zip = new ZipFile(destFilePath)
+                using var zip = new ZipFile(destFilePath)
                 {
                     ZipErrorAction       = ZipErrorAction.InvokeErrorEvent,
                     UseZip64WhenSaving   = Zip64Option.Always,
@@ -1153,6 +1178,8 @@ namespace LocalFileBackupPlugin
                     }
                 }
 
+                WriteBackupsList();
+
                 if (settings.Cloud.UseS3Storage &&
                     settings.Cloud.S3UploadMode == Settings.S3UtilisationMode.UploadAllBackups)
                 {
@@ -1262,7 +1289,8 @@ namespace LocalFileBackupPlugin
                 return new ActionResult(false, new RawString("Backup is not stored remotely."));
             }
 
-            await GetS3Client().DeleteObjectAsync(settings.Cloud.SanitisedBucketName, manifest.Filename);
+            using var s3 = GetS3Client();
+            await s3.DeleteObjectAsync(settings.Cloud.SanitisedBucketName, manifest.Filename);
 
 
             manifest.StoredRemotely = false;

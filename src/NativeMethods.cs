@@ -10,8 +10,8 @@ namespace LocalFileBackupPlugin
     [Flags]
     internal enum LinuxFileMaskBits : short
     {
-        S_IEXEC = 256,
-        S_IXGRP = 16,
+        S_IEXEC = 64,
+        S_IXGRP = 8,
         S_IXOTH = 1
     }
 

@@ -129,12 +129,13 @@ namespace LocalFileBackupPlugin.Tests
         }
 
         [Fact]
-        public async Task RefreshBackupList_AdoptsZipFromItsManifestEntry()
+        public async Task RefreshBackupList_RecreatesACorruptListAndAdoptsZipFromItsManifestEntry()
         {
             using var source = new Instance();
             var backup = await source.Backup("copied");
             using var instance = new Instance();
             File.Copy(Path.Combine(source.Store, backup.Filename), Path.Combine(instance.Store, backup.Filename));
+            File.WriteAllText(Path.Combine(instance.Store, "Backups.json"), "{\"truncated");
 
             instance.Methods.RefreshBackupList();
 

@@ -1,3 +1,5 @@
+using Amazon.S3;
+using Amazon.S3.Model;
 using ModuleShared;
 using System;
 using System.Diagnostics;
@@ -119,11 +121,13 @@ namespace LocalFileBackupPlugin.Tests
         }
 
         [Fact]
-        public async Task Init_AdoptsABackupKnownOnlyToTheBucket()
+        public async Task Init_AdoptsABackupKnownOnlyToTheBucketPastItsFirstPage()
         {
             using var source = S3Instance();
             var backup = await source.Backup("elsewhere");
             await Completes(source.Methods.UploadToS3(backup.Id));
+            using (var s3 = new AmazonS3Client("test", "test", new AmazonS3Config {ServiceURL = moto.Url}))
+                await Task.WhenAll(Enumerable.Range(0, 1000).Select(i => s3.PutObjectAsync(new PutObjectRequest {BucketName = bucket, Key = $"-{i:D4}", ContentBody = ""})));
 
             using var instance = S3Instance();
             for (var tries = 0; instance.Find(backup.Id) == null && tries < 100; tries++)
