@@ -46,8 +46,6 @@ namespace LocalFileBackupPlugin
             // The application's namespace is passed as the module name, which WebMethods stamps
             // onto every manifest it creates.
             methods = new WebMethods(provider, app.GetType().Namespace, log, tasks);
-            this.app = app;
-            this.features = features;
 
             // The provider's three status events are passed on below as plugin events, re-wrapped
             // so subscribers see only the manifest summary and the reason.
