@@ -61,11 +61,11 @@ namespace LocalFileBackupPlugin
 
         private readonly SemaphoreSlim BackupConcurrencyCheck = new SemaphoreSlim(1, 1);
 
-        public BackupProvider(Settings settings, string TargetPath, IRunningTasksManager tasks,
+        public BackupProvider(Settings settings, string sourcePath, IRunningTasksManager tasks,
             IPluginMessagePusher messages, ILogger log, IApplicationWrapper app, IPlatformInfo platform,
             IAMPInstanceInfo instance)
         {
-            SourcePath = TargetPath;
+            SourcePath = sourcePath;
             this.tasks = tasks;
             this.settings = settings;
             this.messages = messages;
@@ -137,10 +137,10 @@ namespace LocalFileBackupPlugin
             }
 
             // Check storage state
-            foreach (var v in Manifests.Values)
+            foreach (var manifest in Manifests.Values)
             {
-                var filePath = Path.Combine(StorePath, v.Filename);
-                v.StoredLocally = File.Exists(filePath);
+                var filePath = Path.Combine(StorePath, manifest.Filename);
+                manifest.StoredLocally = File.Exists(filePath);
             }
 
             // Check for orphaned backups
@@ -225,12 +225,12 @@ namespace LocalFileBackupPlugin
 
 
                 var Exclusions   = new List<Regex>();
-                var exclusionsF  = Path.Combine(dir.FullName, ".backupExclude");
+                var exclusionsFile = Path.Combine(dir.FullName, ".backupExclude");
                 var autoExclFile = Path.Combine(dir.FullName, ".autoExclude");
-                if (File.Exists(exclusionsF))
+                if (File.Exists(exclusionsFile))
                 {
-                    log.Debug($"Found backup exclusion file: {exclusionsF}");
-                    var exclude = File.ReadAllLines(exclusionsF);
+                    log.Debug($"Found backup exclusion file: {exclusionsFile}");
+                    var exclude = File.ReadAllLines(exclusionsFile);
                     Exclusions.AddRange(exclude.Select(Wildcard.ToRegex));
                     log.Debug($"Added {Exclusions.Count} exclusions");
                     if (exclude.Length == 0 || exclude.Contains("."))
@@ -564,7 +564,7 @@ namespace LocalFileBackupPlugin
                                           request.Metadata.Add("AMPBackupDescription", toArchive.Description);
 
                                           var startTime = DateTime.UtcNow;
-                                          void ct(object sender, UploadProgressArgs e)
+                                          void uploadProgress(object sender, UploadProgressArgs e)
                                           {
                                               t.IsIndeterminate = false;
                                               var elapsed         = DateTime.UtcNow.Subtract(startTime);
@@ -576,7 +576,7 @@ namespace LocalFileBackupPlugin
                                               t.ProgressPercent = e.PercentDone;
                                           }
 
-                                          request.UploadProgressEvent += ct;
+                                          request.UploadProgressEvent += uploadProgress;
 
                                           var fileTransferUtility = new TransferUtility(s3);
                                           // store manifest json
@@ -594,7 +594,7 @@ namespace LocalFileBackupPlugin
                                           };
                                           await fileTransferUtility.UploadAsync(manifestRequest);
                                           await fileTransferUtility.UploadAsync(request);
-                                          request.UploadProgressEvent -= ct;
+                                          request.UploadProgressEvent -= uploadProgress;
 
                                           toArchive.StoredRemotely = true;
 
@@ -666,7 +666,7 @@ namespace LocalFileBackupPlugin
                                Key        = toDownload.Filename
                            };
                            var startTime = DateTime.UtcNow;
-                           void cw(object sender, WriteObjectProgressArgs e)
+                           void downloadProgress(object sender, WriteObjectProgressArgs e)
                            {
                                t.IsIndeterminate = false;
                                var elapsed         = DateTime.UtcNow.Subtract(startTime);
@@ -678,10 +678,10 @@ namespace LocalFileBackupPlugin
                                t.ProgressPercent = e.PercentDone;
                            }
 
-                           request.WriteObjectProgressEvent += cw;
+                           request.WriteObjectProgressEvent += downloadProgress;
                            var fileTransferUtility = new TransferUtility(s3);
                            await fileTransferUtility.DownloadAsync(request);
-                           request.WriteObjectProgressEvent -= cw;
+                           request.WriteObjectProgressEvent -= downloadProgress;
 
                            toDownload.StoredLocally = true;
                            if (RemoveRemoteCopy)
@@ -891,8 +891,8 @@ namespace LocalFileBackupPlugin
 
         private void DoTakeBackup(BackupManifest manifest, RunningTask task)
         {
-            var sourceDir = Path.Combine(SourcePath, ".backupExclude");
-            if (File.Exists(sourceDir) && string.IsNullOrWhiteSpace(File.ReadAllText(sourceDir)))
+            var exclusionsFile = Path.Combine(SourcePath, ".backupExclude");
+            if (File.Exists(exclusionsFile) && string.IsNullOrWhiteSpace(File.ReadAllText(exclusionsFile)))
             {
                 task.End(TaskState.Faulted,
                     "The base directory for the backup contains an empty .backupExclude file which excludes the entire directory, as such all files are excluded and there is nothing to back up.");
@@ -916,8 +916,8 @@ namespace LocalFileBackupPlugin
 
             var totalSize   = files.Sum(f => f.Length);
             var totalMB     = totalSize / 1024 / 1024;
-            var packages    = BackupList.Where(b => b.StoredLocally);
-            var currentSize = packages.Sum(b => b.TotalSizeBytes) / 1024 / 1024;
+            var localBackups = BackupList.Where(b => b.StoredLocally);
+            var currentSize = localBackups.Sum(b => b.TotalSizeBytes) / 1024 / 1024;
 
             log.Debug($"File list built: {files.Count()} files totaling {totalMB}MB");
 
@@ -946,7 +946,7 @@ namespace LocalFileBackupPlugin
 
             if (!MayTakeBackup(totalMB))
             {
-                if (packages.Count() >= settings.Limits.MaxBackupCount)
+                if (localBackups.Count() >= settings.Limits.MaxBackupCount)
                 {
                     log.Warning("Backup not taken: Backup count limit reached.");
                     var message = "You have reached the set backup count limit. Delete some backups before taking a new one.";
@@ -958,12 +958,12 @@ namespace LocalFileBackupPlugin
 
                 // If not then sizes must be out of whack.
                 var sizeDiff     = currentSize - settings.Limits.MaxTotalSizeMB + totalMB;
-                var oldestArchive = packages.LastOrDefault()?.TotalSizeBytes / 1024 / 1024 ?? 0;
+                var oldestArchiveMB = localBackups.LastOrDefault()?.TotalSizeBytes / 1024 / 1024 ?? 0;
                 if (currentSize >= settings.Limits.MaxTotalSizeMB)
                 {
                     log.Warning(
                         $"Backup not taken: Total backup size exceeds limit ({currentSize} of {settings.Limits.MaxTotalSizeMB})");
-                    var message = $"You have reached the set total backup size limit of {settings.Limits.MaxTotalSizeMB}MB. You need to remove {sizeDiff}MB worth of backups before taking a new one. Your oldest backup is {oldestArchive}MB.";
+                    var message = $"You have reached the set total backup size limit of {settings.Limits.MaxTotalSizeMB}MB. You need to remove {sizeDiff}MB worth of backups before taking a new one. Your oldest backup is {oldestArchiveMB}MB.";
                     BackupActionFailed.InvokeSafe(this, new BackupStatusChangeEventArgs(manifest,
                         BackupAction.Archive, message));
                     task.End(TaskState.Faulted,
@@ -976,7 +976,7 @@ namespace LocalFileBackupPlugin
                     var remainingMB  = settings.Limits.MaxTotalSizeMB - currentSize;
                     log.Warning(
                         $"Backup not taken: New backup would cause limit to be reached. {totalMB}MB required, {remainingMB}MB remaining.");
-                    var message = $"You have {remainingMB}MB free backup space, however this backup requires {totalMB}MB free space. You need to remove {sizeDiff}MB worth of backups before taking a new one. Your oldest backup is {oldestArchive}MB.";
+                    var message = $"You have {remainingMB}MB free backup space, however this backup requires {totalMB}MB free space. You need to remove {sizeDiff}MB worth of backups before taking a new one. Your oldest backup is {oldestArchiveMB}MB.";
                     BackupActionFailed.InvokeSafe(this, new BackupStatusChangeEventArgs(manifest,
                         BackupAction.Archive, message));
                     task.End(TaskState.Faulted,
