@@ -7,11 +7,9 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Security.Policy;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -779,7 +777,7 @@ namespace LocalFileBackupPlugin
                                                {
                                                    case ZipProgressEventType.Extracting_AfterExtractEntry:
                                                        task.ProgressPercent = (int) ((float) e.EntriesExtracted /
-                                                           (float) e.EntriesTotal * 100);
+                                                           e.EntriesTotal * 100);
                                                        if (platform.OS == SupportedOS.Linux &&
                                                            e.CurrentEntry.Comment == "AMP:unixflags:+x")
                                                        {
@@ -839,7 +837,7 @@ namespace LocalFileBackupPlugin
         public bool MayTakeBackup(long newBackupSize, bool AccountForCycling = true)
         {
             var locally  = BackupList.Where(l => l.StoredLocally);
-            var totalMB  = locally.Where(b => b.StoredLocally).Sum(b => b.TotalSizeBytes) / 1024 / 1024;
+            var totalMB  = locally.Sum(b => b.TotalSizeBytes) / 1024 / 1024;
             var mayTake = locally.Count() < settings.Limits.MaxBackupCount &&
                           totalMB < settings.Limits.MaxTotalSizeMB &&
                           totalMB + newBackupSize < settings.Limits.MaxTotalSizeMB;
@@ -1035,7 +1033,7 @@ namespace LocalFileBackupPlugin
                                         switch (e.EventType)
                                         {
                                             case ZipProgressEventType.Saving_EntryBytesRead:
-                                                var elapsed = (DateTime.UtcNow).Subtract(StartTime);
+                                                var elapsed = DateTime.UtcNow.Subtract(StartTime);
                                                 var bytes   = previousBytesWritten + e.BytesTransferred;
 
                                                 if (e.BytesTransferred == e.TotalBytesToTransfer)
@@ -1045,11 +1043,11 @@ namespace LocalFileBackupPlugin
                                                 }
 
                                                 // Calculate progress
-                                                task.ProgressPercent = (int) ((float) (bytes) /
+                                                task.ProgressPercent = (int) ((float) bytes /
                                                     totalSize                     * 100);
-                                                var bytesPerSec = (float) bytes / (float) elapsed.TotalSeconds;
+                                                var bytesPerSec = bytes / (float) elapsed.TotalSeconds;
                                                 var remainingSecs =
-                                                    (float) (totalSize - bytes) / bytesPerSec;
+                                                    (totalSize - bytes) / bytesPerSec;
                                                 var rate = Utilities.GetFriendlyFileSize(bytesPerSec) +
                                                            "/sec";
 
@@ -1111,7 +1109,7 @@ namespace LocalFileBackupPlugin
                     {
                         var subdir = "";
 
-                        // If the directory the `file` is in is longer than the SourcePath %then string concat the difference as sub-directory relative to root
+                        // If the directory the `file` is in is longer than the SourcePath, then string concat the difference as sub-directory relative to root
                         // E.g. ConanSandbox/Saved/Config/WindowsServer = 37 length - ConanSandbox/Saved/Config = 29 length = 8 length.
                         // So, the substring of the directory path difference at index (29) is /WindowsServer
                         if (file.Directory.FullName.Length > source.FullName.Length)
@@ -1211,16 +1209,14 @@ namespace LocalFileBackupPlugin
             }
 
             // Determine what needs removed
-            var v = Manifests.Where(m => !m.Value.Sticky && m.Value.StoredLocally).Select(kvp => kvp.Value)
-                             .OrderBy(m => m.Timestamp);
-            var deleteListManifest = v.ToList();
+            var deleteListManifest = Manifests.Where(m => !m.Value.Sticky && m.Value.StoredLocally).Select(kvp => kvp.Value)
+                             .OrderBy(m => m.Timestamp).ToList();
             if (!deleteListManifest.Any())
             {
                 return deleteList;
             }
 
-            var packages    = BackupList;
-            var currentSize = packages.Where(b => b.StoredLocally).Sum(b => b.TotalSizeBytes) / 1024 / 1024;
+            var currentSize = BackupList.Where(b => b.StoredLocally).Sum(b => b.TotalSizeBytes) / 1024 / 1024;
 
             do
             {
