@@ -1363,32 +1363,10 @@ namespace LocalFileBackupPlugin
 
             if (!Directory.Exists(StorePath))
             {
-                try
-                {
-                    Directory.CreateDirectory(StorePath);
-                }
-                catch
-                {
-                    throw;
-                }
+                Directory.CreateDirectory(StorePath);
             }
 
-            try
-            {
-                File.WriteAllText(StoreFile, content);
-            }
-            catch (UnauthorizedAccessException)
-            {
-                throw;
-            }
-            catch (IOException)
-            {
-                throw;
-            }
-            catch
-            {
-                throw;
-            }
+            File.WriteAllText(StoreFile, content);
         }
     }
 }
