@@ -1134,7 +1134,7 @@ namespace LocalFileBackupPlugin
                                     if (NativeMethods.statx(0, file.FullName, 0, 0, out var statx) == 0)
                                     {
                                         // Set the +x flag
-                                        if ((statx.Mode & 0x40) > 0)
+                                        if ((statx.Mode & (int) LinuxFileMaskBits.S_IEXEC) > 0)
                                         {
                                             entry.Comment = "AMP:unixflags:+x";
                                         }
