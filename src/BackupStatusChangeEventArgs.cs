@@ -6,7 +6,7 @@ namespace LocalFileBackupPlugin
     {
         public BackupManifest Manifest { get; }
         /// <summary>
-        /// Create or Delete.
+        /// The operation that the event reports.
         /// </summary>
         public BackupAction Action { get; }
         public string Reason { get; }
